@@ -18,3 +18,9 @@ public enum StatisticSection
     Gefaesse,
     Thorax
 }
+
+public static class StatisticKindExtensions
+{
+    /// <summary>The text form that the specification's statistic column holds.</summary>
+    public static string ToLiteral(this StatisticKind kind) => kind.ToString();
+}
