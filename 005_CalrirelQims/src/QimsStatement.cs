@@ -12,6 +12,11 @@ namespace Calrirel.Qims;
 /// <summary>Eine Auszählung im Provider-Dialekt mit positionellen Parametern (<c>?</c>).</summary>
 public sealed record QimsStatement(string Text, IReadOnlyList<object> Values)
 {
+    /// <summary>Takes the values in the order of their <c>?</c> marks.</summary>
+    public QimsStatement(string text, params object[] values) : this(text, (IReadOnlyList<object>)values)
+    {
+    }
+
     /// <inheritdoc/>
     public override string ToString() => Values.Count is 0
         ? Text

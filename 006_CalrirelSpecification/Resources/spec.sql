@@ -1,0 +1,135 @@
+-- The specification database spec.db: catalogue items with their OPS codes, export fields
+-- with their Excel cells, and postal codes by Bundesland. The build turns this script into
+-- spec.db.gz (sqlite3, gzip) and embeds it as Calrirel.Specification.Resources.spec.db.gz.
+CREATE TABLE Item (statistic TEXT NOT NULL, name TEXT NOT NULL);
+CREATE TABLE ItemKode (statistic TEXT NOT NULL, itemName TEXT NOT NULL, kode1 TEXT NOT NULL, kode2 TEXT, ord INTEGER NOT NULL);
+CREATE TABLE ExportField (statistic TEXT NOT NULL, name TEXT NOT NULL, kind TEXT NOT NULL, description TEXT,
+    excelSheet INTEGER NOT NULL, cellNormal TEXT, cellDeceased TEXT);
+CREATE TABLE Plz (postalCode TEXT NOT NULL, land TEXT NOT NULL, ord INTEGER NOT NULL);
+
+-- Herzchirurgie: 103.1 marks the heart-lung machine; the others are assist devices.
+INSERT INTO Item VALUES ('Herzchirurgie', '103.1');
+INSERT INTO Item VALUES ('Herzchirurgie', '57.1');
+INSERT INTO Item VALUES ('Herzchirurgie', '56.1');
+INSERT INTO Item VALUES ('Herzchirurgie', '55.1');
+INSERT INTO ItemKode VALUES ('Herzchirurgie', '103.1', '8-851.00', NULL, 1);
+INSERT INTO ItemKode VALUES ('Herzchirurgie', '57.1', '5-376.20', NULL, 2);
+INSERT INTO ItemKode VALUES ('Herzchirurgie', '56.1', '5-376.30', NULL, 3);
+INSERT INTO ItemKode VALUES ('Herzchirurgie', '55.1', '5-376.40', NULL, 4);
+INSERT INTO ExportField VALUES ('Herzchirurgie', '57.1', 'NormalVerstorben', 'HIM links mit HLM', 12, 'D5', 'E5');
+INSERT INTO ExportField VALUES ('Herzchirurgie', '57.2', 'NormalVerstorben', 'HIM links ohne HLM', 12, 'D6', 'E6');
+INSERT INTO ExportField VALUES ('Herzchirurgie', '56.1', 'NormalVerstorben', 'HIM rechts mit HLM', 12, 'D7', 'E7');
+INSERT INTO ExportField VALUES ('Herzchirurgie', '56.2', 'NormalVerstorben', 'HIM rechts ohne HLM', 12, 'D8', 'E8');
+INSERT INTO ExportField VALUES ('Herzchirurgie', '55.1', 'NormalVerstorben', 'HIM beide mit HLM', 12, 'D9', 'E9');
+INSERT INTO ExportField VALUES ('Herzchirurgie', '55.2', 'NormalVerstorben', 'HIM beide ohne HLM', 12, 'D10', 'E10');
+INSERT INTO ExportField VALUES ('Herzchirurgie', '102.1', 'NormalVerstorben', 'Extrakardiale Eingriffe mit HLM', 11, 'D20', 'E20');
+INSERT INTO ExportField VALUES ('Herzchirurgie', '102.2', 'NormalVerstorben', 'Extrakardiale Eingriffe ohne HLM', 11, 'D21', 'E21');
+INSERT INTO ExportField VALUES ('Herzchirurgie', '98cb.1', 'Kongenital1', 'Assist Device angeboren', 13, '30', NULL);
+INSERT INTO ExportField VALUES ('Herzchirurgie', '98h.1', 'Kongenital1', 'Weitere angeborene Eingriffe', 13, '31', NULL);
+
+-- Gefäßchirurgie
+INSERT INTO Item VALUES ('Gefaesse', '1.1');
+INSERT INTO Item VALUES ('Gefaesse', '69.1');
+INSERT INTO Item VALUES ('Gefaesse', '70.1');
+INSERT INTO ItemKode VALUES ('Gefaesse', '1.1', '8-836.02', NULL, 1);
+INSERT INTO ItemKode VALUES ('Gefaesse', '69.1', '5-384.71', NULL, 2);
+INSERT INTO ItemKode VALUES ('Gefaesse', '70.1', '5-384.51', NULL, 3);
+INSERT INTO ExportField VALUES ('Gefaesse', '1.1', 'Normal', 'Ballonplastie', 23, 'D5', NULL);
+INSERT INTO ExportField VALUES ('Gefaesse', '69.1', 'NormalVerstorben', 'Aorta isoliert mit HLM', 26, 'D5', 'E5');
+INSERT INTO ExportField VALUES ('Gefaesse', '70.1', 'NormalVerstorben', 'Aorta kombiniert mit HLM', 26, 'D6', 'E6');
+
+-- Thoraxchirurgie: every item that ThoraxGrouper names, on sheet 14
+INSERT INTO Item VALUES ('Thorax', '9.1');
+INSERT INTO Item VALUES ('Thorax', '5.1');
+INSERT INTO Item VALUES ('Thorax', '5.2');
+INSERT INTO Item VALUES ('Thorax', '4.1');
+INSERT INTO Item VALUES ('Thorax', '4.2');
+INSERT INTO Item VALUES ('Thorax', '1.1');
+INSERT INTO Item VALUES ('Thorax', '2.1');
+INSERT INTO Item VALUES ('Thorax', '2.2');
+INSERT INTO Item VALUES ('Thorax', '3.1');
+INSERT INTO Item VALUES ('Thorax', '3.2');
+INSERT INTO Item VALUES ('Thorax', '6.1');
+INSERT INTO Item VALUES ('Thorax', '22.1');
+INSERT INTO Item VALUES ('Thorax', '7.1');
+INSERT INTO Item VALUES ('Thorax', '7.2');
+INSERT INTO Item VALUES ('Thorax', '8.1');
+INSERT INTO Item VALUES ('Thorax', '8.2');
+INSERT INTO Item VALUES ('Thorax', '1.2');
+INSERT INTO Item VALUES ('Thorax', '16.1');
+INSERT INTO Item VALUES ('Thorax', '16.2');
+INSERT INTO Item VALUES ('Thorax', '17.2');
+INSERT INTO Item VALUES ('Thorax', '15.1');
+INSERT INTO Item VALUES ('Thorax', '15.2');
+INSERT INTO Item VALUES ('Thorax', '10.1');
+INSERT INTO Item VALUES ('Thorax', '14.1');
+INSERT INTO Item VALUES ('Thorax', '14.2');
+INSERT INTO Item VALUES ('Thorax', '12.1');
+INSERT INTO Item VALUES ('Thorax', '12.2');
+INSERT INTO Item VALUES ('Thorax', '23.1');
+INSERT INTO Item VALUES ('Thorax', '18.1');
+INSERT INTO Item VALUES ('Thorax', '18.2');
+INSERT INTO Item VALUES ('Thorax', '11.1');
+INSERT INTO Item VALUES ('Thorax', '20.2');
+INSERT INTO Item VALUES ('Thorax', '19.2');
+INSERT INTO Item VALUES ('Thorax', '13.1');
+INSERT INTO Item VALUES ('Thorax', '21.1');
+INSERT INTO Item VALUES ('Thorax', '13.2');
+INSERT INTO ItemKode VALUES ('Thorax', '9.1', '5-340.0', NULL, 1);
+INSERT INTO ItemKode VALUES ('Thorax', '5.1', '5-324.71', NULL, 2);
+INSERT INTO ItemKode VALUES ('Thorax', '1.1', '5-322.d1', NULL, 3);
+INSERT INTO ExportField VALUES ('Thorax', '9.1', 'NormalVerstorben', NULL, 14, 'D5', 'E5');
+INSERT INTO ExportField VALUES ('Thorax', '5.1', 'NormalVerstorben', NULL, 14, 'D6', 'E6');
+INSERT INTO ExportField VALUES ('Thorax', '5.2', 'NormalVerstorben', NULL, 14, 'D7', 'E7');
+INSERT INTO ExportField VALUES ('Thorax', '4.1', 'NormalVerstorben', NULL, 14, 'D8', 'E8');
+INSERT INTO ExportField VALUES ('Thorax', '4.2', 'NormalVerstorben', NULL, 14, 'D9', 'E9');
+INSERT INTO ExportField VALUES ('Thorax', '1.1', 'NormalVerstorben', NULL, 14, 'D10', 'E10');
+INSERT INTO ExportField VALUES ('Thorax', '2.1', 'NormalVerstorben', NULL, 14, 'D11', 'E11');
+INSERT INTO ExportField VALUES ('Thorax', '2.2', 'NormalVerstorben', NULL, 14, 'D12', 'E12');
+INSERT INTO ExportField VALUES ('Thorax', '3.1', 'NormalVerstorben', NULL, 14, 'D13', 'E13');
+INSERT INTO ExportField VALUES ('Thorax', '3.2', 'NormalVerstorben', NULL, 14, 'D14', 'E14');
+INSERT INTO ExportField VALUES ('Thorax', '6.1', 'NormalVerstorben', NULL, 14, 'D15', 'E15');
+INSERT INTO ExportField VALUES ('Thorax', '22.1', 'NormalVerstorben', NULL, 14, 'D16', 'E16');
+INSERT INTO ExportField VALUES ('Thorax', '7.1', 'NormalVerstorben', NULL, 14, 'D17', 'E17');
+INSERT INTO ExportField VALUES ('Thorax', '7.2', 'NormalVerstorben', NULL, 14, 'D18', 'E18');
+INSERT INTO ExportField VALUES ('Thorax', '8.1', 'NormalVerstorben', NULL, 14, 'D19', 'E19');
+INSERT INTO ExportField VALUES ('Thorax', '8.2', 'NormalVerstorben', NULL, 14, 'D20', 'E20');
+INSERT INTO ExportField VALUES ('Thorax', '1.2', 'NormalVerstorben', NULL, 14, 'D21', 'E21');
+INSERT INTO ExportField VALUES ('Thorax', '16.1', 'NormalVerstorben', NULL, 14, 'D22', 'E22');
+INSERT INTO ExportField VALUES ('Thorax', '16.2', 'NormalVerstorben', NULL, 14, 'D23', 'E23');
+INSERT INTO ExportField VALUES ('Thorax', '17.2', 'NormalVerstorben', NULL, 14, 'D24', 'E24');
+INSERT INTO ExportField VALUES ('Thorax', '15.1', 'NormalVerstorben', NULL, 14, 'D25', 'E25');
+INSERT INTO ExportField VALUES ('Thorax', '15.2', 'NormalVerstorben', NULL, 14, 'D26', 'E26');
+INSERT INTO ExportField VALUES ('Thorax', '10.1', 'NormalVerstorben', NULL, 14, 'D27', 'E27');
+INSERT INTO ExportField VALUES ('Thorax', '14.1', 'NormalVerstorben', NULL, 14, 'D28', 'E28');
+INSERT INTO ExportField VALUES ('Thorax', '14.2', 'NormalVerstorben', NULL, 14, 'D29', 'E29');
+INSERT INTO ExportField VALUES ('Thorax', '12.1', 'NormalVerstorben', NULL, 14, 'D30', 'E30');
+INSERT INTO ExportField VALUES ('Thorax', '12.2', 'NormalVerstorben', NULL, 14, 'D31', 'E31');
+INSERT INTO ExportField VALUES ('Thorax', '23.1', 'NormalVerstorben', NULL, 14, 'D32', 'E32');
+INSERT INTO ExportField VALUES ('Thorax', '18.1', 'NormalVerstorben', NULL, 14, 'D33', 'E33');
+INSERT INTO ExportField VALUES ('Thorax', '18.2', 'NormalVerstorben', NULL, 14, 'D34', 'E34');
+INSERT INTO ExportField VALUES ('Thorax', '11.1', 'NormalVerstorben', NULL, 14, 'D35', 'E35');
+INSERT INTO ExportField VALUES ('Thorax', '20.2', 'NormalVerstorben', NULL, 14, 'D36', 'E36');
+INSERT INTO ExportField VALUES ('Thorax', '19.2', 'NormalVerstorben', NULL, 14, 'D37', 'E37');
+INSERT INTO ExportField VALUES ('Thorax', '13.1', 'NormalVerstorben', NULL, 14, 'D38', 'E38');
+INSERT INTO ExportField VALUES ('Thorax', '21.1', 'NormalVerstorben', NULL, 14, 'D39', 'E39');
+INSERT INTO ExportField VALUES ('Thorax', '13.2', 'NormalVerstorben', NULL, 14, 'D40', 'E40');
+
+-- One postal code per Bundesland; '+99999' is the foreign code of PLZ types 1 and 4
+INSERT INTO Plz VALUES ('24103', 'Schleswig-Holstein', 1);
+INSERT INTO Plz VALUES ('20095', 'Hamburg', 1);
+INSERT INTO Plz VALUES ('30159', 'Niedersachsen', 1);
+INSERT INTO Plz VALUES ('28195', 'Bremen', 1);
+INSERT INTO Plz VALUES ('40213', 'Nordrhein-Westfalen', 1);
+INSERT INTO Plz VALUES ('65183', 'Hessen', 1);
+INSERT INTO Plz VALUES ('55116', 'Rheinland-Pfalz', 1);
+INSERT INTO Plz VALUES ('66111', 'Saarland', 1);
+INSERT INTO Plz VALUES ('70173', 'Baden-Württemberg', 1);
+INSERT INTO Plz VALUES ('80331', 'Bayern', 1);
+INSERT INTO Plz VALUES ('10115', 'Berlin', 1);
+INSERT INTO Plz VALUES ('14467', 'Brandenburg', 1);
+INSERT INTO Plz VALUES ('39104', 'Sachsen-Anhalt', 1);
+INSERT INTO Plz VALUES ('01067', 'Sachsen', 1);
+INSERT INTO Plz VALUES ('19053', 'Mecklenburg-Vorpommern', 1);
+INSERT INTO Plz VALUES ('99084', 'Thüringen', 1);
+INSERT INTO Plz VALUES ('+99999', 'Ausland', 1);

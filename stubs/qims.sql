@@ -1,0 +1,46 @@
+-- QIMS stand-in: the tables that QimsSql reads and writes, with two patients and three operations.
+-- Keys: patient 8 characters, case 18 (patient + 10), operation 28 (case + 10).
+-- Create the file with: sqlite3 stubs/qims.db < stubs/qims.sql
+CREATE TABLE QS_STAMM (relakey TEXT PRIMARY KEY, geschlecht TEXT, plzneu TEXT, geb_datum TEXT, name TEXT,
+    vorname TEXT, pat_telfon TEXT);
+CREATE TABLE QS_BASE (relakey TEXT PRIMARY KEY, anf_datum TEXT, aufn_num2 TEXT, ent_gr_kl TEXT, beglcopd TEXT,
+    A_PAVK_E TEXT, BEGLCERVA TEXT, A_AOANEU TEXT, A_SOART TEXT, GEP_OP TEXT, HERZVOROP INTEGER, A_NEURE_R INTEGER,
+    HVOP_KLJN TEXT, KREA_PRAE REAL, INFEKT INTEGER, INFEKT2 INTEGER, INFEKT3 INTEGER, A_SCHOC_R INTEGER,
+    A_REAN_R INTEGER, A_PBEAT TEXT, M_INOTROP TEXT, BG_HRHY_R INTEGER, M_NITRATI TEXT, LVEF INTEGER,
+    A_INFA_R INTEGER, A_PUHYP TEXT, herzvoanz INTEGER, NYHA_KORO INTEGER, ventfunk INTEGER, BG_DIABET INTEGER,
+    krea_mmol INTEGER, tg_kindop TEXT, H_LEI_REL TEXT);
+CREATE TABLE QS_OP (relakey TEXT PRIMARY KEY, op_datum TEXT, op_anf REAL, dringlich TEXT, komp_Eing TEXT,
+    hh_code TEXT, op__grupp TEXT, op_kindop TEXT, operateur INTEGER, thg_lstk TEXT, THG_LSTK2 TEXT,
+    THG_LSTK3 TEXT, THG_LSTTHO TEXT, THG_LSTGEF TEXT);
+CREATE TABLE QS_OPVOR (RELAKEY TEXT, DATUM TEXT);
+CREATE TABLE QS_HK (RELAKEY TEXT, HK_DATUM TEXT, LVEF INTEGER, VENTFUNK INTEGER);
+CREATE TABLE QS_DGALL (RELAKEY TEXT, DGN_TYP TEXT, DGN_ICD10 TEXT, SEK_KODE TEXT);
+CREATE TABLE QS_LEALL (RELAKEY TEXT, OPS_301 TEXT);
+CREATE TABLE TR_TRAN (RELAKEY TEXT, TYP TEXT, STATUS TEXT);
+CREATE TABLE hl7_tran (cl_owner TEXT, relakey TEXT, tr_type TEXT, export TEXT, tr_event TEXT, tswrite TEXT);
+
+INSERT INTO QS_STAMM VALUES ('P0000001', 'M', '80331', '1960-04-12 00:00:00', 'Muster', 'Max', '');
+INSERT INTO QS_STAMM VALUES ('P0000002', 'W', '10115', '1956-02-03 00:00:00', 'Beispiel', 'Erika', '');
+
+INSERT INTO QS_BASE (relakey, anf_datum, aufn_num2, ent_gr_kl, GEP_OP, HERZVOROP, KREA_PRAE, LVEF, ventfunk, tg_kindop, H_LEI_REL)
+    VALUES ('P0000001F000000001', '2026-03-14 00:00:00', '2001', '01', '', 0, 1.1, 0, 0, 'N', 'P0000001F000000001O000000001');
+INSERT INTO QS_BASE (relakey, anf_datum, aufn_num2, ent_gr_kl, GEP_OP, HERZVOROP, KREA_PRAE, LVEF, ventfunk, tg_kindop, H_LEI_REL)
+    VALUES ('P0000002F000000001', '2026-04-01 00:00:00', '2002', '07', '', 0, 0.9, 0, 0, 'N', NULL);
+
+INSERT INTO QS_OP (relakey, op_datum, op_anf, dringlich, komp_Eing, hh_code, op__grupp, op_kindop, operateur, thg_lstk)
+    VALUES ('P0000001F000000001O000000001', '2026-03-15 00:00:00', 10.3, '1', '', '', '', 'N', 7, '');
+INSERT INTO QS_OP (relakey, op_datum, op_anf, dringlich, komp_Eing, hh_code, op__grupp, op_kindop, operateur, thg_lstk)
+    VALUES ('P0000002F000000001O000000001', '2026-04-02 00:00:00', 12, '3', '', '', '', 'N', 8, '');
+INSERT INTO QS_OP (relakey, op_datum, op_anf, dringlich, komp_Eing, hh_code, op__grupp, op_kindop, operateur, thg_lstk)
+    VALUES ('P0000002F000000001O000000002', '2026-04-09 00:00:00', 9, '1', '', '', '', 'N', 7, '');
+
+INSERT INTO QS_OPVOR VALUES ('P0000001', '2020-05-01 00:00:00');
+INSERT INTO QS_HK VALUES ('P0000001', '2026-02-20 00:00:00', 40, 0);
+INSERT INTO QS_DGALL VALUES ('P0000001F000000001O000000001', '01', 'I50.1', '');
+INSERT INTO QS_DGALL VALUES ('P0000002F000000001O000000001', '01', 'C34.1', '');
+INSERT INTO QS_LEALL VALUES ('P0000001F000000001O000000001', '5-376.20');
+INSERT INTO QS_LEALL VALUES ('P0000001F000000001O000000001', '8-851.00');
+INSERT INTO QS_LEALL VALUES ('P0000002F000000001O000000001', '5-324.71');
+INSERT INTO QS_LEALL VALUES ('P0000002F000000001O000000002', '5-322.d1');
+
+INSERT INTO TR_TRAN VALUES ('P0000001F000000001O000000001', 'CALTHG', 'NEW');
