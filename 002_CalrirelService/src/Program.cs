@@ -147,7 +147,7 @@ public sealed class QimsRunner
             return;
         }
 
-        IReadOnlyList<Case> evaluated = StatisticsRun.Evaluate(loaded.Cases, string.Join(";", loaded.HeaderFields), _store, log);
+        ReportOutput evaluated = StatisticsRun.Evaluate(loaded.Cases, string.Join(";", loaded.HeaderFields), _store, log);
         TextReportWriter.WriteThgListe(evaluated, outputPath);
         WriteBack(loaded.Cases, log);
     }
