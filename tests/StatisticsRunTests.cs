@@ -76,3 +76,14 @@ public class StatisticsRunTests
         Assert.Contains(output.ResultRows, r => r.Sheet == 17 && r.Columns.Contains("00057.1"));
     }
 }
+
+public class CsvSourceTests
+{
+    [Fact]
+    public void MissingFileFailsTheLoad()
+    {
+        var log = new ListLog();
+        Assert.False(new CsvOperationSource("/kein/pfad.csv", 0).Load(log).Succeeded);
+        Assert.StartsWith("Eingabedatei nicht gefunden", log.Messages[0]);
+    }
+}

@@ -11,6 +11,12 @@ public sealed class CsvOperationSource(string path, int plzType) : IOperationSou
 {
     public OperationLoadResult Load(IDiagnosticLog log, Func<Operation, bool>? include = null)
     {
+        if (!File.Exists(path))
+        {
+            log.Error("Eingabedatei nicht gefunden: " + path);
+            return new OperationLoadResult([], [], false);
+        }
+
         var lines = File.ReadAllLines(path);
         var header = lines.Length > 0 ? lines[0].Split(';') : [];
         var rows = new List<SourceRow>();

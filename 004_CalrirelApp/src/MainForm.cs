@@ -32,7 +32,7 @@ public sealed class MainForm: Form
     private readonly Label _percent=new(){AutoSize=false,Width=48,TextAlign=ContentAlignment.MiddleRight,Anchor=AnchorStyles.Right};
     private readonly Label _elapsed=new(){AutoSize=true,Anchor=AnchorStyles.Right};
     private readonly Label _fileLabel=new(){Text="&Datei:",AutoSize=true,Anchor=AnchorStyles.Left};
-    private readonly TextBox _path=new(){Dock=DockStyle.Fill,PlaceholderText="Operationsdaten als CSV-Datei auswählen …",AccessibleName="Datei"};
+    private readonly TextBox _path=new(){Dock=DockStyle.Fill,AccessibleDescription="Operationsdaten als CSV-Datei auswählen …",AccessibleName="Datei"};
     private readonly Button _browse=new(){Text="Durchsuchen …",AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,MinimumSize=new(88,0),AccessibleName="Datei auswählen"};
     private readonly Button _start=new(){Text="&Start",AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,MinimumSize=new(88,0),FlatStyle=FlatStyle.Flat,BackColor=Brand,ForeColor=Ink};
     private readonly Button _cancel=new(){Text="&Abbrechen",AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,MinimumSize=new(88,0),Enabled=false};
