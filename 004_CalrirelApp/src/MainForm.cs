@@ -87,7 +87,8 @@ public sealed class MainForm: Form
         // Sized to its font-scaled content, not resizable, and never narrower than the minimum
         // width set below.
         AutoScaleMode=AutoScaleMode.Font;
-        AutoSize=true;
+        // Mono sizes an auto-sized form to its borders alone; ClientSize is set from the page below.
+        //AutoSize=true;
         AutoSizeMode=AutoSizeMode.GrowAndShrink;
         FormBorderStyle=FormBorderStyle.FixedDialog;
         MaximizeBox=false;
@@ -103,14 +104,15 @@ public sealed class MainForm: Form
         heading.Controls.Add(_title,0,0);
         heading.Controls.Add(_logo,1,0);
 
-        var inputGrid=new TableLayoutPanel{ColumnCount=3,RowCount=2,Dock=DockStyle.Fill,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,Padding=new(8)};
+        // Top, not Fill: Mono grows a group box without end around a filled child.
+        var inputGrid=new TableLayoutPanel{ColumnCount=3,RowCount=2,Dock=DockStyle.Top,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,Padding=new(8)};
         inputGrid.ColumnStyles.Add(new(SizeType.AutoSize));
         inputGrid.ColumnStyles.Add(new(SizeType.Percent,100));
         inputGrid.ColumnStyles.Add(new(SizeType.AutoSize));
         inputGrid.Controls.Add(_fileLabel,0,0);inputGrid.Controls.Add(_path,1,0);inputGrid.Controls.Add(_browse,2,0);
         inputGrid.Controls.Add(_outputLabel,0,1);inputGrid.Controls.Add(_output,1,1);inputGrid.Controls.Add(_openOutput,2,1);
 
-        var progressGrid=new TableLayoutPanel{ColumnCount=3,RowCount=2,Dock=DockStyle.Fill,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,Padding=new(8)};
+        var progressGrid=new TableLayoutPanel{ColumnCount=3,RowCount=2,Dock=DockStyle.Top,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,Padding=new(8)};
         progressGrid.ColumnStyles.Add(new(SizeType.Percent,100));
         progressGrid.ColumnStyles.Add(new(SizeType.AutoSize));
         progressGrid.ColumnStyles.Add(new(SizeType.AutoSize));
@@ -137,6 +139,7 @@ public sealed class MainForm: Form
         _footer.Items.Add(website);
         _footer.Items.Add(new ToolStripStatusLabel("Version "+info));
         Controls.Add(page);Controls.Add(_footer);
+        ClientSize=new(page.PreferredSize.Width,page.PreferredSize.Height+_footer.Height);
 
         UpdateControls();
         _browse.Click+=BrowseForInput;
