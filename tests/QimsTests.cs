@@ -45,6 +45,24 @@ public class QimsTests
     }
 
     [Fact]
+    public void RowValuesToleratePaddingShortTelephoneAndMissingDate()
+    {
+        using var qims = new QimsDb();
+        qims.Execute("UPDATE QS_BASE SET GEP_OP = ' 92 ' WHERE relakey = 'P0000002F000000001';"
+            + "UPDATE QS_STAMM SET pat_telfon = '+43' WHERE relakey = 'P0000002';"
+            + "UPDATE QS_OP SET op_datum = NULL WHERE relakey = 'P0000002F000000001O000000002'");
+        var query = new QimsQuery.OperationKeys(["P0000002F000000001O000000001", "P0000002F000000001O000000002"]);
+
+        var loaded = new QimsOperationSource(qims.Connect, query, 2, Clock).Load(new ListLog());
+
+        var @case = Assert.Single(loaded.Cases);
+        Assert.Equal("+43", @case.PostalCode);
+        Assert.Equal(2, @case.Operations.Count);
+        Assert.All(@case.Operations, op => Assert.Equal(("1", "1"), (op.ThoracicAortaProcedure, op.ExtracardiacArteriopathy)));
+        Assert.Contains(@case.Operations, op => op.OperationDateTime == "");
+    }
+
+    [Fact]
     public void QueuedJobsAreTakenOnce()
     {
         using var qims = new QimsDb();

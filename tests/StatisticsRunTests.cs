@@ -43,6 +43,22 @@ public class StatisticsRunTests
     }
 
     [Fact]
+    public void ClassifierReachesPacerAndMinimallyInvasiveAorticItems()
+    {
+        var pacer = new Operation { Age = 60, OpsCodes = "5-546.3;5-896.1b" };
+        var lung = new Operation { Age = 60, OpsCodes = "5-546.3" };
+        var aortic = new Operation { Age = 60 };
+        aortic.HerzHits["27.1"] = 1;
+        aortic.HerzHits["105"] = 1;
+
+        OpClassifier.Classify(new Case { Operations = [pacer, lung, aortic] }, new ListLog());
+
+        Assert.Equal(("102.2", "ZE.019"), (pacer.ItemMain, pacer.ItemFourth));
+        Assert.Equal("ZE.017", lung.ItemFourth);
+        Assert.Equal("27.2", aortic.ItemMain);
+    }
+
+    [Fact]
     public void MonthFanOutWritesOneFolderPerMonthWithOperations()
     {
         using var dir = new TempDir();

@@ -62,8 +62,8 @@ public static class OpClassifier
         /// </summary>
         private Operation _op = null!;
         /// <summary>
-        /// Set to true only when code 105 is present and the cascade reaches the valve-surgery
-        /// step; the valve and aortic steps read it to choose a .2 item instead of the .1 item.
+        /// True when code 105 is present; the valve and aortic steps read it to choose a .2 item
+        /// instead of the .1 item.
         /// </summary>
         private bool _isMinimalInvasive;
 
@@ -79,9 +79,9 @@ public static class OpClassifier
         {
             _op = op;
             bool isItem = false;
-            // Reset for each operation so the value left by the previous operation cannot reach
-            // the steps that run before the valve step sets it again.
-            _isMinimalInvasive = false;
+            // Set for each operation from code 105, so the aortic step, which runs before the valve
+            // step sets it again, sees it too and no value is left from the previous operation.
+            _isMinimalInvasive = _op.IsHerz("105");
 
             // Done before any step because many steps branch on IsHlm instead of testing code
             // 103.1. Example: an adult with Emah empty, code 57.1 and code 103.1 becomes 57.1 in
@@ -2386,6 +2386,14 @@ public static class OpClassifier
             {
                 _op.ItemFourth = "ZE.016";
             }
+            else if (_op.OpsCodes.Contains("5-546.3", StringComparison.Ordinal) && // Zwerchfell schrittmacher
+                (_op.OpsCodes.Contains("5-896.1b", StringComparison.Ordinal) || _op.OpsCodes.Contains("5-896.2b", StringComparison.Ordinal) ||
+                    _op.OpsCodes.Contains("5-986.2x", StringComparison.Ordinal) || _op.OpsCodes.Contains("5-896.xb", StringComparison.Ordinal)))
+            {
+                // Checked before L-Pneu, which also lists 5-546.3: ZE.019 needs one of the listed
+                // 5-896 or 5-986 codes besides it; without one, 5-546.3 gives ZE.017.
+                _op.ItemFourth = "ZE.019";
+            }
             else if (_op.OpsCodes.Contains("5-343.3", StringComparison.Ordinal) || _op.OpsCodes.Contains("5-343.6", StringComparison.Ordinal) || _op.OpsCodes.Contains("5-546.3", StringComparison.Ordinal)) // L-Pneu
             {
                 _op.ItemFourth = "ZE.017";
@@ -2398,16 +2406,6 @@ public static class OpClassifier
             {
                 // Both 1-632.0 above and 5-431.20 here give ZE.018.
                 _op.ItemFourth = "ZE.018";
-            }
-            else if (_op.OpsCodes.Contains("5-546.3", StringComparison.Ordinal)) // Zwerchfell schrittmacher
-            {
-                // ZE.019 also needs one of the listed 5-896 or 5-986 codes; without one ItemFourth
-                // is left unchanged.
-                if (_op.OpsCodes.Contains("5-896.1b", StringComparison.Ordinal) || _op.OpsCodes.Contains("5-896.2b", StringComparison.Ordinal) ||
-                    _op.OpsCodes.Contains("5-986.2x", StringComparison.Ordinal) || _op.OpsCodes.Contains("5-896.xb", StringComparison.Ordinal))
-                {
-                    _op.ItemFourth = "ZE.019";
-                }
             }
         }
 

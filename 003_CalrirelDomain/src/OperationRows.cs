@@ -76,15 +76,16 @@ public static class OperationRows
         foreach (var entry in builders.Values
             .OrderBy(entry => entry.Case.CaseNumber, StringComparer.Ordinal))
         {
-            // Each key joins the date text with the 1-based read position, so the sort depends on
-            // date text whose ordinal order follows time order.
+            // Each key joins the date text with the 1-based read position, padded to ten digits so
+            // that position 10 follows 2, so the sort depends on date text whose ordinal order
+            // follows time order.
             entry.Case.Operations = entry.Operations
                 .Select((op, index) => (
                     SortKey:
                         op.OperationDateTime +
                         "-" +
                         (index + 1).ToString(
-                            CultureInfo.InvariantCulture),
+                            "D10", CultureInfo.InvariantCulture),
                     Operation: op))
                 .OrderBy(
                     entry => entry.SortKey,

@@ -18,8 +18,8 @@ public static class PlzNormalizer
 
         if (plzType == 2 && telephone.StartsWith('+'))
         {
-            // Throws when the telephone text is shorter than six characters.
-            return telephone[..6];
+            // The first six characters; a shorter telephone text is taken whole.
+            return telephone[..Math.Min(6, telephone.Length)];
         }
 
         if ((plzType == 3 || plzType == 4) &&

@@ -54,13 +54,13 @@ public static class RunArgumentParser
             {
                 case "--input":
                     if (!TryNext(args, ref index, out string input))
-                        return Failure("--input");
+                        return new RunArgumentParseResult(Arguments: null, Error: "--input erwartet einen Dateipfad.");
 
                     arguments = arguments with { InputPath = input };
                     break;
                 case "--output":
                     if (!TryNext(args, ref index, out string output))
-                        return Failure("--output");
+                        return new RunArgumentParseResult(Arguments: null, Error: "--output erwartet einen Ordner.");
 
                     arguments = arguments with { OutputPath = output };
                     break;
@@ -111,8 +111,7 @@ public static class RunArgumentParser
     }
 
     /// <summary>
-    /// Also used when --input or --output has no following value, so in that case the message names
-    /// the flag itself.
+    /// Names a token that is no known flag, such as a positional value after the first flag.
     /// </summary>
     private static RunArgumentParseResult Failure(string argument)
     {

@@ -69,8 +69,9 @@ public static class QimsRow
         // Substring throws unless qs_op_relakey has at least 28 characters. The 28-character
         // prefix keys the procedure and diagnosis lookups and becomes OP_RELAKEY.
         var operation = record.GetString(record.GetOrdinal("qs_op_relakey")).Substring(0, 28);
-        // A null GEP_OP reads as "", which matches none of the code checks below.
-        var operation_code = Str(record, "GEP_OP");
+        // A null GEP_OP reads as "", which matches none of the code checks below; padding is
+        // trimmed, so " 92 " counts as 92.
+        var operation_code = Str(record, "GEP_OP").Trim();
         var dringlich = Text(record, "dringlich").Trim();
         // Computed once up front because both LVEF_1 and LVEF_2 are taken from the same result.
         var (moderate, severe) = Lvef(record, lookup, patient);
@@ -249,9 +250,15 @@ public static class QimsRow
             return stationClass.Value;
         }
 
-        // Reached only when the row's values do not classify, and op_datum must then be non-null
-        // for GetDateTime.
-        var catheter = lookup.LatestHeartCatheter(patient, record.GetDateTime(record.GetOrdinal("op_datum")));
+        // Reached only when the row's values do not classify. Without op_datum there is no
+        // catheter finding to date, so neither flag is set.
+        var opOrdinal = record.GetOrdinal("op_datum");
+        if (record.IsDBNull(opOrdinal))
+        {
+            return (false, false);
+        }
+
+        var catheter = lookup.LatestHeartCatheter(patient, record.GetDateTime(opOrdinal));
         if (catheter is null)
         {
             return (false, false);
