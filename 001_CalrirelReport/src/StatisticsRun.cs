@@ -8,7 +8,6 @@
  */
 using System.Globalization;
 using Calrirel.Domain;
-using ClosedXML.Excel;
 
 namespace Calrirel.Report;
 
@@ -46,9 +45,8 @@ public static class ReportTemplate
     public static string Extract(string localAppDataRoot)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(localAppDataRoot);
-        var target = EmbeddedResourceExtraction.Extract(typeof(ReportTemplate).Assembly,
+        return EmbeddedResourceExtraction.Extract(typeof(ReportTemplate).Assembly,
             EmbeddedResourceName, Path.Combine(localAppDataRoot, "CALRIREL"), "Spezifikation");
-        return target;
     }
 }
 
