@@ -1,6 +1,6 @@
 /*
  * Turns a caller-supplied local data root into the path of an on-disk copy of the embedded,
- * compressed database. It validates the root, then passes this assembly, the resource name and an
+ * compressed database. It validates the root, then passes this assembly, the resource name and a
  * CALRIREL subfolder of the root to a shared extraction helper.
  */
 using System;
