@@ -11,8 +11,8 @@ namespace Calrirel.Qims;
 /// </summary>
 public interface IQimsLookup
 {
-    int CountPreviousOperations(string patientRelakey, System.DateTime admission);
-    HeartCatheter? LatestHeartCatheter(string patientRelakey, System.DateTime operationDate);
+    int CountPreviousOperations(string patientRelakey, DateTime admission);
+    HeartCatheter? LatestHeartCatheter(string patientRelakey, DateTime operationDate);
     int CountPostInfarctionVsd(string caseRelakey);
     IEnumerable<(string Icd10, string SecondaryCode)> Diagnoses(string operationRelakey);
     IEnumerable<string> Procedures(string operationRelakey);

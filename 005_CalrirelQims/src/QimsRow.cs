@@ -9,8 +9,7 @@
  */
 using System.Data;
 using System.Globalization;
-using System.Text;
-
+using Calrirel.Domain;
 
 namespace Calrirel.Qims;
 
@@ -23,7 +22,7 @@ public static class QimsRow
     public static readonly string[] HeaderFields;
 
     // Kultur, mit der Feldwerte in Text umgewandelt werden.
-    private static readonly System.Globalization.CultureInfo German = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+    private static readonly CultureInfo German = CultureInfo.GetCultureInfo("de-DE");
 
     // Eingriffscodes, die als Zusatzeingriff zur Bypassoperation gelten.
     private static readonly string[] BypassAdditions = ["12", "13", "15", "20", "23", "29", "30", "38", "40", "41", "49", "50", "92", "95", "96"];
@@ -71,7 +70,7 @@ public static class QimsRow
         var operation = record.GetString(record.GetOrdinal("qs_op_relakey")).Substring(0, 28);
         // A null GEP_OP reads as "", which matches none of the code checks below; padding is
         // trimmed, so " 92 " counts as 92.
-        var operation_code = Str(record, "GEP_OP").Trim();
+        var operationCode = Str(record, "GEP_OP").Trim();
         var dringlich = Text(record, "dringlich").Trim();
         // Computed once up front because both LVEF_1 and LVEF_2 are taken from the same result.
         var (moderate, severe) = Lvef(record, lookup, patient);
@@ -84,7 +83,7 @@ public static class QimsRow
             Text(record, "aufn_num2"),                                                              // Fallnummer
             Text(record, "qs_stamm_relakey").Trim(),                                                // Relakey
             Text(record, "geschlecht").Trim(),                                                      // Geschlecht
-            Calrirel.Domain.PlzNormalizer.Normalize(Text(record, "plzneu").Trim(), Text(record, "pat_telfon").Trim(), plzType),                                                                    // Plz
+            PlzNormalizer.Normalize(Text(record, "plzneu").Trim(), Text(record, "pat_telfon").Trim(), plzType),                                                                    // Plz
             Text(record, "ent_gr_kl").Trim(),                                                       // Entlassungsgrund
         };
         // Age always returns two entries, so the columns stay aligned even when dates are missing.
@@ -102,7 +101,7 @@ public static class QimsRow
             Str(record, "beglcerva") == "J" ||
             Str(record, "A_AOANEU") == "J" ||
             Str(record, "A_SOART") == "J" ||
-            operation_code is "19" or "29" or "49" or "90" or "91" or "92" or "93" or "94" ||
+            operationCode is "19" or "29" or "49" or "90" or "91" or "92" or "93" or "94" ||
             Int(record, "HERZVOROP") is >= 90 and <= 94 or 19 or 29 or 49));                       // Extrakardiale_Arteriopathie
         // Values 2 through 8 count; 1 and 9 do not.
         row.Add(Flag(Int(record, "A_NEURE_R") is > 1 and < 9));                                    // Neurologische_Dysfunktion
@@ -130,10 +129,10 @@ public static class QimsRow
         row.Add(Flag(severe));                                                                     // LVEF_2
         row.Add(Flag(Int(record, "A_INFA_R") is 2 or 3));                                          // Kürzlicher_Myokardinfarkt
         row.Add(Flag(Str(record, "A_PUHYP") == "J"));                                              // Pulmonale_Hypertonie
-        // The code is trimmed before the lookup, so " 13 " still matches an entry of
+        // The code was trimmed where it was read, so " 13 " still matches an entry of
         // BypassAdditions.
-        row.Add(Flag(BypassAdditions.Contains(operation_code!.Trim()))); // Zusatzeingriffe_zur_Bypassoperation
-        row.Add(Flag(operation_code == "92"));                                                   // Eingriff_an_der_thorakalen_Aorta
+        row.Add(Flag(BypassAdditions.Contains(operationCode)));         // Zusatzeingriffe_zur_Bypassoperation
+        row.Add(Flag(operationCode == "92"));                                                    // Eingriff_an_der_thorakalen_Aorta
         // Keyed by qs_base_relakey, unlike the other lookups, which use the patient key or the
         // 28-character operation key.
         row.Add(Flag(lookup.CountPostInfarctionVsd(record.GetString(record.GetOrdinal("qs_base_relakey"))) > 0)); // Post_Infarkt_VSD
@@ -281,9 +280,9 @@ public static class QimsRow
     };
 
     // Gibt Haupt- und Zusatzcode einer Diagnose zurück.
-    private static IEnumerable<string> Codes((string Ziffer, string Zus) diagnosis)
+    private static IEnumerable<string> Codes((string Icd10, string SecondaryCode) diagnosis)
     {
-        var code = diagnosis.Ziffer.Trim();
+        var code = diagnosis.Icd10.Trim();
         // An empty main code drops the whole diagnosis, including any additional code. For
         // example, (" ", "X") yields nothing and ("A", " ") yields only "A".
         if (code.Length == 0)
@@ -292,7 +291,7 @@ public static class QimsRow
         }
 
         yield return code;
-        var secondary = diagnosis.Zus.Trim();
+        var secondary = diagnosis.SecondaryCode.Trim();
         if (secondary.Length > 0)
         {
             yield return secondary;

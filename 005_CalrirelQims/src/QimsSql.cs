@@ -9,8 +9,10 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data;
+using System.Data.Common;
+using System.Globalization;
 using System.Linq;
+using Calrirel.Domain;
 
 namespace Calrirel.Qims;
 
@@ -64,9 +66,9 @@ public static class QimsSql
                     Date(new DateOnly(whole.Year, 1, 1)), Date(new DateOnly(whole.Year, 12, 31))),
             QimsQuery.SinceToday since =>
                 Where(" WHERE qs_op.op_datum >=?", null, Date(today.AddDays(since.OffsetDays))),
-            QimsQuery.YearToEndOfLastMonth done =>
-                Where(" WHERE qs_op.op_datum >= ? AND qs_op.op_datum <= ?", done.Filter,
-                    Date(new DateOnly(done.Year, 1, 1)), Date(EndOfLastMonthIn(done.Year, today))),
+            QimsQuery.YearToEndOfLastMonth untilLastMonth =>
+                Where(" WHERE qs_op.op_datum >= ? AND qs_op.op_datum <= ?", untilLastMonth.Filter,
+                    Date(new DateOnly(untilLastMonth.Year, 1, 1)), Date(EndOfLastMonthIn(untilLastMonth.Year, today))),
             QimsQuery.Today =>
                 Where(" WHERE qs_op.op_datum = CURDATE()", filter: null),
             QimsQuery.OperationKeys keys =>
@@ -216,11 +218,11 @@ public static class QimsWriteBack
     /// applied.
     /// </summary>
     public static void Write(
-        System.Data.Common.DbConnection connection,
-        IEnumerable<Calrirel.Domain.Case> cases,
+        DbConnection connection,
+        IEnumerable<Case> cases,
         bool saveThgTrigger,
         TimeProvider clock,
-        Calrirel.Domain.IDiagnosticLog log)
+        IDiagnosticLog log)
     {
         // One failure must not stop the rest of the batch.
         foreach (var operation in cases.SelectMany(@case => @case.Operations))
@@ -238,11 +240,11 @@ public static class QimsWriteBack
     }
 
     private static void Write(
-        System.Data.Common.DbConnection connection,
-        Calrirel.Domain.Operation operation,
+        DbConnection connection,
+        Operation operation,
         bool saveThgTrigger,
         TimeProvider clock,
-        Calrirel.Domain.IDiagnosticLog log)
+        IDiagnosticLog log)
     {
         // The first 28 characters of OperationId form the QS_OP key, with '#' turned into spaces.
         // An id shorter than 28 characters throws here, and the batch loop logs it.
@@ -264,7 +266,7 @@ public static class QimsWriteBack
         }
 
         // A 14-digit local timestamp with the year first, shared by all three blocks.
-        var now = clock.GetLocalNow().ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
+        var now = clock.GetLocalNow().ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
 
         // Each block is guarded on its own: one interface table failing must not skip the other two.
         Guarded(log, "a", () =>
@@ -288,7 +290,7 @@ public static class QimsWriteBack
     }
 
     private static void EditOrInsert(
-        System.Data.Common.DbConnection connection, string owner, string relakey, string now)
+        DbConnection connection, string owner, string relakey, string now)
     {
         if (Execute(connection, QimsSql.Hl7Edit(owner, relakey, now)) == 0)
         {
@@ -301,7 +303,7 @@ public static class QimsWriteBack
     /// failed. An exception ends only that block.
     /// </summary>
     private static void Guarded(
-        Calrirel.Domain.IDiagnosticLog log, string step, Action write)
+        IDiagnosticLog log, string step, Action write)
     {
         try
         {
@@ -318,7 +320,7 @@ public static class QimsWriteBack
     /// Disposes the command after each statement. The returned affected-row count drives the
     /// edit-or-insert choice.
     /// </summary>
-    private static int Execute(System.Data.Common.DbConnection connection, QimsStatement statement)
+    private static int Execute(DbConnection connection, QimsStatement statement)
     {
         using var command = statement.CreateCommand(connection);
         return command.ExecuteNonQuery();

@@ -9,7 +9,7 @@ using System.Globalization;
 
 namespace Calrirel.Qims;
 
-/// <summary>Eine Auszählung im Provider-Dialekt mit positionellen Parametern (<c>?</c>).</summary>
+/// <summary>Eine SQL-Anweisung im Provider-Dialekt mit positionellen Parametern (<c>?</c>).</summary>
 public sealed record QimsStatement(string Text, IReadOnlyList<object> Values)
 {
     /// <summary>Takes the values in the order of their <c>?</c> marks.</summary>
