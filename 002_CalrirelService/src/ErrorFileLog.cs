@@ -3,6 +3,7 @@
  * plain line. Neither kind gets a level or time prefix, so both read as one running record of a
  * run.
  */
+using System.Text;
 using Calrirel.Domain;
 
 namespace Calrirel.Service;
@@ -26,7 +27,7 @@ internal sealed class ErrorFileLog : IDiagnosticLog, IDisposable
         // Schreiber offen ist; deshalb FileShare.ReadWrite.
         _writer = new StreamWriter(
             File.Open(Path.Combine(outputDirectory, "Fehler.txt"), FileMode.Create, FileAccess.Write, FileShare.ReadWrite),
-            new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false))
+            new UTF8Encoding(encoderShouldEmitUTF8Identifier: false))
         {
             // Each line reaches the disk at once, so the file can be read while a run is still
             // going.

@@ -1,5 +1,3 @@
-using Calrirel.Specification;
-
 namespace Calrirel.Service;
 
 /// <summary>

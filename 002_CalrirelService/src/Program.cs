@@ -6,6 +6,9 @@
  * writes a THG list into the Live folder and writes the cases back. Each database step opens its
  * own connection from the given factory.
  */
+using System.Data.Common;
+using System.Globalization;
+
 using Calrirel.Domain;
 using Calrirel.Qims;
 using Calrirel.Report;
@@ -39,7 +42,7 @@ internal static class Program
 /// </summary>
 public sealed class QimsRunner
 {
-    private readonly Func<System.Data.Common.DbConnection> _connect;
+    private readonly Func<DbConnection> _connect;
     private readonly ISpecificationStore _store;
     private readonly string _localAppDataRoot;
     private readonly int _plzType;
@@ -48,7 +51,7 @@ public sealed class QimsRunner
     private readonly ILogger _logger;
 
     public QimsRunner(
-        Func<System.Data.Common.DbConnection> connect,
+        Func<DbConnection> connect,
         ISpecificationStore store,
         string localAppDataRoot,
         int plzType,
@@ -137,7 +140,7 @@ public sealed class QimsRunner
             query = new QimsQuery.Today();
         }
 
-        var outputPath = Path.Combine(exportPath, "Live");
+        var outputPath = Path.Combine(exportPath, QimsSettings.LiveDirectory);
         // Each live tick recreates Live/Fehler.txt, so the file only holds the latest tick's
         // messages.
         using var log = new ErrorFileLog(outputPath);
@@ -176,7 +179,7 @@ public sealed class QimsRunner
         if (job.Months)
         {
             return Enumerable.Range(1, 12).Select(month =>
-                ($"Monat_{month.ToString("00", System.Globalization.CultureInfo.InvariantCulture)}", (QimsFilter?)new QimsFilter.Month(month)));
+                ($"Monat_{month.ToString("00", CultureInfo.InvariantCulture)}", (QimsFilter?)new QimsFilter.Month(month)));
         }
 
         if (job.Operators.Count == 0)
@@ -189,6 +192,6 @@ public sealed class QimsRunner
         // Otherwise there is one folder per operator id, formatted with invariant culture, so id
         // 42 gives folder 42.
         return job.Operators.Select(id =>
-            (id.ToString(System.Globalization.CultureInfo.InvariantCulture), (QimsFilter?)new QimsFilter.Operator(id)));
+            (id.ToString(CultureInfo.InvariantCulture), (QimsFilter?)new QimsFilter.Operator(id)));
     }
 }

@@ -1,6 +1,3 @@
-using Calrirel.Report;
-using Calrirel.Specification;
-
 namespace Calrirel.Service;
 
 /// <summary>

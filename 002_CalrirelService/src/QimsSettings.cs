@@ -50,11 +50,11 @@ public sealed record QimsSettings(IReadOnlyList<QimsJob> Jobs, LiveCoding Live)
     {
         // Each job's reasons start as a copy of this list, so a missing connection or export path
         // rejects every job. ParseLive also gets it and uses it to reject any mode other than Off.
-        var jobsEnabled = new List<string>();
+        var missingSettings = new List<string>();
         if (string.IsNullOrWhiteSpace(calrirel["QimsConnection"]))
-            jobsEnabled.Add("CALRIREL:QimsConnection ist nicht gesetzt");
+            missingSettings.Add("CALRIREL:QimsConnection ist nicht gesetzt");
         if (string.IsNullOrWhiteSpace(calrirel["ExportPath"]))
-            jobsEnabled.Add("CALRIREL:ExportPath ist nicht gesetzt");
+            missingSettings.Add("CALRIREL:ExportPath ist nicht gesetzt");
 
         var jobs = new List<QimsJob>();
         // Names compare case-insensitively, so "Daily" and "daily" collide: the first valid job
@@ -63,7 +63,7 @@ public sealed record QimsSettings(IReadOnlyList<QimsJob> Jobs, LiveCoding Live)
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var section in calrirel.GetSection("QimsJobs").GetChildren())
         {
-            var reasons = new List<string>(jobsEnabled);
+            var reasons = new List<string>(missingSettings);
             var job = ParseJob(section, reasons);
             if (job is not null && !names.Add(job.Name))
                 reasons.Add($"Name „{job.Name}“ ist mehrfach vergeben");
@@ -73,7 +73,7 @@ public sealed record QimsSettings(IReadOnlyList<QimsJob> Jobs, LiveCoding Live)
                 jobs.Add(job!);
         }
 
-        return new(jobs, ParseLive(calrirel.GetSection("LiveCoding"), jobsEnabled, error));
+        return new(jobs, ParseLive(calrirel.GetSection("LiveCoding"), missingSettings, error));
     }
 
     private static QimsJob? ParseJob(IConfigurationSection section, List<string> reasons)
@@ -88,8 +88,8 @@ public sealed record QimsSettings(IReadOnlyList<QimsJob> Jobs, LiveCoding Live)
             || name.IndexOfAny(['\\', '/', ':', '*', '?', '"', '<', '>', '|']) >= 0
             || name.Trim('.').Length == 0)
             reasons.Add($"Name „{name}“ ist kein gültiger Ordnername");
-        else if (string.Equals(name, QimsSettings.LiveDirectory, StringComparison.OrdinalIgnoreCase))
-            reasons.Add($"Name „{QimsSettings.LiveDirectory}“ ist für die Live-Kodierung reserviert");
+        else if (string.Equals(name, LiveDirectory, StringComparison.OrdinalIgnoreCase))
+            reasons.Add($"Name „{LiveDirectory}“ ist für die Live-Kodierung reserviert");
 
         var period = ParsePeriod(section, reasons);
 

@@ -2,8 +2,6 @@
  * Holds the flat CALRIREL settings that the worker reads through IOptions for file runs, job
  * runners and live coding. ReplacedKeys lists retired keys together with what replaces them.
  */
-using Microsoft.Extensions.Configuration;
-
 namespace Calrirel.Service;
 
 public sealed class ServiceConfiguration

@@ -6,8 +6,6 @@
  * and scheduled jobs share one lazily opened store, _store, on the polling loop, the live loop
  * uses _liveStore, and Dispose releases both.
  */
-using System.IO;
-
 using Calrirel.Domain;
 using Calrirel.Qims;
 using Calrirel.Report;
