@@ -1,6 +1,5 @@
 /*
- * Enables visual styles, the GDI text renderer and system-aware DPI scaling; must run before the
- * first form is created.
+ * Enables visual styles and the GDI text renderer; must run before the first form is created.
  */
 namespace Calrirel.App;
 
@@ -8,8 +7,8 @@ internal static class ApplicationConfiguration
 {
     public static void Initialize()
     {
-        System.Windows.Forms.Application.EnableVisualStyles();
-        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        // net48 has no SetHighDpiMode: System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        // net48 has no Application.SetHighDpiMode, so no DPI mode is set here.
     }
 }

@@ -7,6 +7,7 @@
  * the form is disposed.
  */
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Reflection;
 using Calrirel.Domain;
 using Calrirel.Report;
@@ -49,7 +50,7 @@ public sealed class MainForm: Form
     /// <summary>
     /// Null until the first run opens it; later runs reuse it.
     /// </summary>
-    private Calrirel.Specification.SqliteSpecificationStore? _store;
+    private SqliteSpecificationStore? _store;
     private DateTime _runStarted;
     /// <summary>
     /// Path of the last successful report, opened by the report link.
@@ -87,8 +88,8 @@ public sealed class MainForm: Form
         // Sized to its font-scaled content, not resizable, and never narrower than the minimum
         // width set below.
         AutoScaleMode=AutoScaleMode.Font;
-        // Mono sizes an auto-sized form to its borders alone; ClientSize is set from the page below.
-        //AutoSize=true;
+        // Not auto-sized: Mono sizes an auto-sized form to its borders alone; ClientSize is set from
+        // the page below.
         AutoSizeMode=AutoSizeMode.GrowAndShrink;
         FormBorderStyle=FormBorderStyle.FixedDialog;
         MaximizeBox=false;
@@ -220,7 +221,7 @@ public sealed class MainForm: Form
             using var log=new ErrorFileWriter(output);
             var progress=new UiProgressReporter(this,_bar,_percent,_status);
             // Opened on the UI thread; a failure lands in the general catch below.
-            _store??=Calrirel.Specification.SqliteSpecificationStore.OpenExtracted(RunSetup.LocalAppDataRoot);
+            _store??=SqliteSpecificationStore.OpenExtracted(RunSetup.LocalAppDataRoot);
             var run=RunSetup.Create(_arguments,_store,log,progress);
             // The token lets Task.Run skip work cancelled before it starts and is handed to the
             // run; the await resumes on the UI thread.
@@ -228,7 +229,7 @@ public sealed class MainForm: Form
             if(result.Succeeded)
             {
                 // The report file name is fixed; its directory is taken from the result.
-                _reportPath=Path.Combine(result.OutputDirectory,"ThgReportResult.xlsx");
+                _reportPath=Path.Combine(result.OutputDirectory,StatisticsRun.ReportFileName);
                 SetStatus("Die THG-Leistungsstatistik befindet sich in "+_reportPath);
                 _openReport.Visible=true;
             }
@@ -316,7 +317,7 @@ public sealed class MainForm: Form
     {
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target){UseShellExecute=true});
+            Process.Start(new ProcessStartInfo(target){UseShellExecute=true});
         }
         catch(Win32Exception)
         {

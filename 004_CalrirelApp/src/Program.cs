@@ -3,7 +3,6 @@
  * without it. Exit code 2 means bad arguments, a missing input path or a failed run; 0 means
  * success or a closed window.
  */
-using System.Windows.Forms;
 using Calrirel.Domain;
 using Calrirel.Specification;
 
@@ -36,7 +35,7 @@ internal static class Program
         var output=RunSetup.OutputDirectory(settings,arguments,arguments.InputPath);
         using var log=new ErrorFileWriter(output);
         using var store=SqliteSpecificationStore.OpenExtracted(RunSetup.LocalAppDataRoot);
-        var result=RunSetup.Create(arguments,store,log,null).Run(arguments.InputPath,output,arguments.ExcelExport,default);
+        var result=RunSetup.Create(arguments,store,log,null).Run(arguments.InputPath,output,arguments.ExcelExport);
         if(result.Succeeded)return 0;
         Report("Die Datei konnte nicht eingelesen werden; siehe "+Path.Combine(output,ErrorFileWriter.FileName),false);
         return 2;
