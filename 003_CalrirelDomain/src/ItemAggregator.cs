@@ -77,7 +77,7 @@ public static class ItemAggregator
         // Counters come in pairs of (all, deceased). Pairs 0-1, 2-3 and 4-5 cover IsHlm operations
         // with age over 17, age above 0 up to 17, and age 0 or less. Pairs 6-7, 8-9 and 10-11
         // cover the same three bands without IsHlm.
-        var counts = new long[12];
+        var counts = new long[KongenitalColumns.Length];
         foreach (var op in operations)
         {
             if (op.Age > 17)
@@ -144,11 +144,10 @@ public static class ItemAggregator
         // CellNormal is appended to each column letter as the row. With CellNormal "89", a
         // deceased 18-year-old IsHlm operation adds one to C89 and one to D89, while a 17-year-old
         // falls into E89/F89.
-        var number = field.CellNormal;
-        var cells = new (string Cell, long Count)[12];
+        var cells = new (string Cell, long Count)[KongenitalColumns.Length];
         for (var i = 0; i < KongenitalColumns.Length; i++)
         {
-            cells[i] = (KongenitalColumns[i] + number, counts[i]);
+            cells[i] = (KongenitalColumns[i] + field.CellNormal, counts[i]);
         }
 
         return new ItemCounts(field.Name, cells);

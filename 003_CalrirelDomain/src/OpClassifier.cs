@@ -724,47 +724,47 @@ public static class OpClassifier
         /// </summary>
         private void SetOpItemToKoronarchirurgieItem(string start, string end)
         {
-            int artTmp = 0;
+            int graftDigit = 0;
 
             // Counts above 5 collapse to 5: BypassTotal 7 gives the same digit as 5.
             if (_op.BypassTotal > 4)
             {
-                artTmp = 5;
+                graftDigit = 5;
             }
             else if (_op.BypassTotal > 3)
             {
-                artTmp = 4;
+                graftDigit = 4;
             }
             else if (_op.BypassTotal > 2)
             {
-                artTmp = 3;
+                graftDigit = 3;
             }
             else if (_op.BypassTotal > 1)
             {
-                artTmp = 2;
+                graftDigit = 2;
             }
             else if (_op.BypassTotal > 0)
             {
-                artTmp = 1;
+                graftDigit = 1;
             }
 
-            _op.ItemMain = start + artTmp.ToString(CultureInfo.InvariantCulture) + end;
+            _op.ItemMain = start + graftDigit.ToString(CultureInfo.InvariantCulture) + end;
 
             // Needs every bypass to be arterial; with BypassTotal 3 and BypassArterial 2
             // ItemSecond is not written and keeps whatever value it had.
             if (_op.BypassTotal == _op.BypassArterial && _op.BypassArterial > 0)
             {
-                artTmp += 5;
+                graftDigit += 5;
 
-                // Carry: five arterial bypasses with start "3" and end ".4" give artTmp 10, so
+                // Carry: five arterial bypasses with start "3" and end ".4" give graftDigit 10, so
                 // start becomes "4" and the digit 0, producing ItemSecond 40.4 instead of 310.4.
                 // start must parse as an integer; every caller in this class passes "3".
-                if (artTmp > 9)
+                if (graftDigit > 9)
                 {
                     start = Convert.ToString(Convert.ToInt32(start, CultureInfo.InvariantCulture) + 1, CultureInfo.InvariantCulture);
-                    artTmp -= 10;
+                    graftDigit -= 10;
                 }
-                _op.ItemSecond = start + artTmp.ToString(CultureInfo.InvariantCulture) + end;
+                _op.ItemSecond = start + graftDigit.ToString(CultureInfo.InvariantCulture) + end;
             }
 
             // Takes ItemMain's second character, which is the graft digit because start is one
@@ -773,9 +773,9 @@ public static class OpClassifier
             // 36 and ItemThird 336.16.
             if (_op.BypassArterial > 0)
             {
-                string endTmp = _op.ItemMain.Substring(1, 1);
-                endTmp = Convert.ToString(Convert.ToInt32(endTmp, CultureInfo.InvariantCulture) + 35, CultureInfo.InvariantCulture);
-                _op.ItemThird = _op.ItemMain[..1] + endTmp + _op.ItemMain[(1 + 1)..];
+                string thirdDigits = _op.ItemMain.Substring(1, 1);
+                thirdDigits = Convert.ToString(Convert.ToInt32(thirdDigits, CultureInfo.InvariantCulture) + 35, CultureInfo.InvariantCulture);
+                _op.ItemThird = _op.ItemMain[..1] + thirdDigits + _op.ItemMain[2..];
             }
         }
 
@@ -898,24 +898,24 @@ public static class OpClassifier
 
             if (_op.ItemMain.Length > 0)
             {
-                string tmp = _op.ItemMain;
+                string valveItem = _op.ItemMain;
 
                 // For these items the coronary step is run from here so that bypass grafts in the
                 // same operation can replace the valve item with a combined bypass item; its
                 // return value is not used, and the valve item stays when no bypass item is built.
                 // Example: adult, IsHlm, 30aa.1 and 30c.1, three arterial bypasses give 30e.1
                 // here, then 33.32, ItemSecond 38.32, ItemThird 338.32.
-                if (tmp == "30aa.1" || tmp == "30aa.2" ||
-                    tmp == "30ab.1" || tmp == "30ab.2" ||
-                    tmp == "30c.1" || tmp == "30c.2" ||
-                    tmp == "30d.1" || tmp == "30d.2" ||
-                    tmp == "30e.1" || tmp == "30e.2"
+                if (valveItem == "30aa.1" || valveItem == "30aa.2" ||
+                    valveItem == "30ab.1" || valveItem == "30ab.2" ||
+                    valveItem == "30c.1" || valveItem == "30c.2" ||
+                    valveItem == "30d.1" || valveItem == "30d.2" ||
+                    valveItem == "30e.1" || valveItem == "30e.2"
                     )
                 {
                     SetOpItemToKoronarchirurgie();
                     if (_op.ItemMain.Length < 1)
                     {
-                        _op.ItemMain = tmp;
+                        _op.ItemMain = valveItem;
                     }
                 }
 

@@ -15,7 +15,7 @@ namespace Calrirel.Domain;
 /// Parameter ausschließlich benannt entgegen:
 ///
 /// <code>
-/// Calrirel.exe --input &lt;geprüfte-Datei&gt; [--output &lt;Ordner&gt;] [--no-excel]
+/// Calrirel.App.exe --input &lt;geprüfte-Datei&gt; [--output &lt;Ordner&gt;] [--no-excel]
 ///           [--plz-type 0..4] [--no-ui]
 /// </code>
 ///
