@@ -14,12 +14,12 @@ public static class XlsxReportWriter
     {
         using var wb = new XLWorkbook(templatePath);
         foreach (var cell in output.SummaryCells)
-            wb.Worksheet(cell.Sheet).Cell(cell.Cell).Value = ToCellValue(cell.Value, cell.ExternallyOwned);
+            wb.Worksheet(cell.Sheet).Cell(cell.Cell).Value = ToCellValue(cell.Value, cell.KeepZero);
         foreach (var row in output.ResultRows)
         {
             var ws = wb.Worksheet(row.Sheet);
             for (var i = 0; i < row.Columns.Count; i++)
-                ws.Cell(row.Row, i + 1).Value = ToCellValue(row.Columns[i], row.situsAlt);
+                ws.Cell(row.Row, i + 1).Value = ToCellValue(row.Columns[i], row.KeepZero);
         }
         wb.SaveAs(targetPath);
     }

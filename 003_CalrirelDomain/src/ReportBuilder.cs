@@ -85,7 +85,7 @@ public static class ReportBuilder
                 // ItemGefaesse for vascular. Item codes are left-padded with zeros to seven
                 // characters, e.g. "54.1" becomes "00054.1", and longer codes stay whole.
                 resultRows.Add(new ResultListRow(resultSheet, position,
-                    ErgebnisListeColumns(op, itemName(op)), situsAlt: true));
+                    ErgebnisListeColumns(op, itemName(op)), KeepZero: true));
             }
 
             // Summary counts use item.Operations in full, not the listed subset used for the rows.
@@ -109,7 +109,7 @@ public static class ReportBuilder
         {
             // Invariant culture keeps the written number format independent of the machine's
             // regional settings.
-            cells.Add(new CellValue(item.Field.ExcelSheet, cell, value.ToString(CultureInfo.InvariantCulture), ExternallyOwned: false));
+            cells.Add(new CellValue(item.Field.ExcelSheet, cell, value.ToString(CultureInfo.InvariantCulture), KeepZero: false));
         }
     }
 
@@ -138,7 +138,7 @@ public static class ReportBuilder
         op.ItemGefaesse.PadLeft(7, '0'),
     };
 
-    // WriteOPItemsToFile — the item summary.
+    // The item summary.
     private static void WriteValuesToFile(List<string> lines, ExportItem item)
     {
         var name = item.Field.Name;
@@ -148,18 +148,18 @@ public static class ReportBuilder
             // The entries are read by position, HLM group first, each age band followed by its
             // deceased count; fewer than twelve entries would throw an index error.
             var values = ItemAggregator.Aggregate(item.Field, item.Operations).Cells; // twelve entries
-            lines.Add("Item: " + name + " Älter 17 mit HLM Anzahl: " + values[0].Item2);
-            lines.Add("Item: " + name + "  Älter 17 mit HLM verstorben: " + values[1].Item2);
-            lines.Add("Item: " + name + " 1 - 17 mit HLM: " + values[2].Item2);
-            lines.Add("Item: " + name + " 1 - 17 mit HLM verstorben: " + values[3].Item2);
-            lines.Add("Item: " + name + " unter 1 mit HLM: " + values[4].Item2);
-            lines.Add("Item: " + name + " unter 1 mit HLM verstorben: " + values[5].Item2);
-            lines.Add("Item: " + name + " Älter 17 ohne HLM: " + values[6].Item2);
-            lines.Add("Item: " + name + " Älter 17 ohne HLM verstorben: " + values[7].Item2);
-            lines.Add("Item: " + name + " 1 - 17 ohne HLM: " + values[8].Item2);
-            lines.Add("Item: " + name + " 1 - 17 ohne HLM verstorben: " + values[9].Item2);
-            lines.Add("Item: " + name + " unter 1 ohne HLM: " + values[10].Item2);
-            lines.Add("Item: " + name + " unter 1 ohne HLM verstorben: " + values[11].Item2);
+            lines.Add("Item: " + name + " Älter 17 mit HLM Anzahl: " + values[0].Count);
+            lines.Add("Item: " + name + "  Älter 17 mit HLM verstorben: " + values[1].Count);
+            lines.Add("Item: " + name + " 1 - 17 mit HLM: " + values[2].Count);
+            lines.Add("Item: " + name + " 1 - 17 mit HLM verstorben: " + values[3].Count);
+            lines.Add("Item: " + name + " unter 1 mit HLM: " + values[4].Count);
+            lines.Add("Item: " + name + " unter 1 mit HLM verstorben: " + values[5].Count);
+            lines.Add("Item: " + name + " Älter 17 ohne HLM: " + values[6].Count);
+            lines.Add("Item: " + name + " Älter 17 ohne HLM verstorben: " + values[7].Count);
+            lines.Add("Item: " + name + " 1 - 17 ohne HLM: " + values[8].Count);
+            lines.Add("Item: " + name + " 1 - 17 ohne HLM verstorben: " + values[9].Count);
+            lines.Add("Item: " + name + " unter 1 ohne HLM: " + values[10].Count);
+            lines.Add("Item: " + name + " unter 1 ohne HLM verstorben: " + values[11].Count);
             return;
         }
 
@@ -250,7 +250,7 @@ public static class ReportBuilder
         {
             if (!counts.TryGetValue(Bundeslaender[i], out var count)) continue;
             cells.Add(new CellValue(5, "D" + (4 + i).ToString(CultureInfo.InvariantCulture),
-                count.ToString(CultureInfo.InvariantCulture), ExternallyOwned: false));
+                count.ToString(CultureInfo.InvariantCulture), KeepZero: false));
         }
     }
 
@@ -271,8 +271,8 @@ public static class ReportBuilder
         {
             // The row is 21 + i, so the bands land in D21 (unter 1) through D30 (über 79); unlike
             // the Bundesland cells, empty bands are written as 0.
-            cells.Add(new CellValue(4, "D" + (ThoraxErgebnisSheet + i).ToString(CultureInfo.InvariantCulture),
-                ageTable[i].ToString(CultureInfo.InvariantCulture), ExternallyOwned: false));
+            cells.Add(new CellValue(4, "D" + (21 + i).ToString(CultureInfo.InvariantCulture),
+                ageTable[i].ToString(CultureInfo.InvariantCulture), KeepZero: false));
         }
 
         // Labels are indexed like ageTable and joined directly to the count, without a separator.
@@ -318,8 +318,8 @@ public static class ReportBuilder
         for (var i = 0; i < ageTable.Length; i++)
         {
             // The row is 17 + i, giving D17 for unter 1 through D26 for über 79.
-            cells.Add(new CellValue(22, "D" + (HerzErgebnisSheet + i).ToString(CultureInfo.InvariantCulture),
-                ageTable[i].ToString(CultureInfo.InvariantCulture), ExternallyOwned: false));
+            cells.Add(new CellValue(22, "D" + (17 + i).ToString(CultureInfo.InvariantCulture),
+                ageTable[i].ToString(CultureInfo.InvariantCulture), KeepZero: false));
         }
     }
 
@@ -350,26 +350,23 @@ public static class ReportBuilder
                         // Sheet 11 is split by item list rather than by IsHlm. The lists are tried
                         // in order, the first match wins, and an item in none of them is not
                         // counted.
-                        var itemSM = op.ItemMain;
-                        if (SmHlmItems.Contains(itemSM, StringComparer.Ordinal)) anzSHlm++;
-                        else if (SmItems.Contains(itemSM, StringComparer.Ordinal)) anzS++;
-                        else if (WeitereHlmItems.Contains(itemSM, StringComparer.Ordinal)) anzWeitereHlm++;
-                        else if (WeitereItems.Contains(itemSM, StringComparer.Ordinal)) anzWeitere++;
+                        if (SmHlmItems.Contains(op.ItemMain, StringComparer.Ordinal)) anzSHlm++;
+                        else if (SmItems.Contains(op.ItemMain, StringComparer.Ordinal)) anzS++;
+                        else if (WeitereHlmItems.Contains(op.ItemMain, StringComparer.Ordinal)) anzWeitereHlm++;
+                        else if (WeitereItems.Contains(op.ItemMain, StringComparer.Ordinal)) anzWeitere++;
                         break;
                     case 12:
-                        var itemAd = op.ItemMain;
                         // Sheet-12 operations whose main item is not in AdItems are not counted at
                         // all.
-                        if (AdItems.Contains(itemAd, StringComparer.Ordinal))
+                        if (AdItems.Contains(op.ItemMain, StringComparer.Ordinal))
                         {
                             if (op.IsHlm) anzAHlm++; else anzA++;
                         }
                         break;
                     case 13:
-                        var itemKon = op.ItemMain;
                         // KongenitalWeitere items share the Weitere counters with sheet 11, so
                         // both sheets add to D14/F14; all other sheet-13 items go to D9/F9.
-                        if (KongenitalWeitere.Contains(itemKon, StringComparer.Ordinal))
+                        if (KongenitalWeitere.Contains(op.ItemMain, StringComparer.Ordinal))
                         {
                             if (op.IsHlm) anzWeitereHlm++; else anzWeitere++;
                         }
@@ -381,11 +378,10 @@ public static class ReportBuilder
                     default:
                         // Every other sheet, including 8, 9 and 10, is tested against the Andere
                         // lists first; only sheet 10 then falls through to the Aorten lists.
-                        var itemAnde = op.ItemMain;
-                        if (AndereHlmItems.Contains(itemAnde, StringComparer.Ordinal)) anzAndereHlm++;
-                        else if (AndereItems.Contains(itemAnde, StringComparer.Ordinal)) anzAndere++;
-                        else if (item.Field.ExcelSheet == 10 && AortenHlmItems.Contains(itemAnde, StringComparer.Ordinal)) anzAortenHlm++;
-                        else if (item.Field.ExcelSheet == 10 && AortenItems.Contains(itemAnde, StringComparer.Ordinal)) anzAorten++;
+                        if (AndereHlmItems.Contains(op.ItemMain, StringComparer.Ordinal)) anzAndereHlm++;
+                        else if (AndereItems.Contains(op.ItemMain, StringComparer.Ordinal)) anzAndere++;
+                        else if (item.Field.ExcelSheet == 10 && AortenHlmItems.Contains(op.ItemMain, StringComparer.Ordinal)) anzAortenHlm++;
+                        else if (item.Field.ExcelSheet == 10 && AortenItems.Contains(op.ItemMain, StringComparer.Ordinal)) anzAorten++;
                         break;
                 }
             }
@@ -400,9 +396,9 @@ public static class ReportBuilder
         };
         foreach (var (cell, value) in set)
         {
-            // These sex counter cells are flagged ExternallyOwned, unlike the item, age and
+            // These sex counter cells are flagged KeepZero, unlike the item, age and
             // Bundesland cells.
-            cells.Add(new CellValue(4, cell, value.ToString(CultureInfo.InvariantCulture), ExternallyOwned: true));
+            cells.Add(new CellValue(4, cell, value.ToString(CultureInfo.InvariantCulture), KeepZero: true));
         }
     }
 
@@ -411,12 +407,12 @@ public static class ReportBuilder
     private static void WriteVoroperationenUndNotfaelle(List<CellValue> cells, List<ResultListRow> resultRows,
         IReadOnlyList<ExportItem> herzItems, ref int position)
     {
-        long notfall = 0, ctApOpAnz = 0, drittelOp = 0, zweiteOp = 0;
+        long notfall = 0, anzViertOp = 0, anzDrittOp = 0, anzZweitOp = 0;
         var zweitOps = new List<string[]>();
         var drittOps = new List<string[]>();
         var viertOps = new List<string[]>();
         var notfaelle = new List<string[]>();
-        var nachpta = new List<string[]>();
+        var nachPtca = new List<string[]>();
 
         foreach (var item in herzItems)
         {
@@ -425,9 +421,9 @@ public static class ReportBuilder
                 // Only the highest matching tier counts: 3 or more previous open-heart operations
                 // gives Viert-OP, 2 gives Dritt-OP and 1 gives Zweit-OP. The emergency test below
                 // is independent, so one operation can yield up to three rows.
-                if (op.PreviousOperationsOpenHeart > 2) { viertOps.Add(ZusatzRow("Viert-OP und mehr", op)); ctApOpAnz++; }
-                else if (op.PreviousOperationsOpenHeart > 1) { drittOps.Add(ZusatzRow("Dritt-OP", op)); drittelOp++; }
-                else if (op.PreviousOperationsOpenHeart > 0) { zweitOps.Add(ZusatzRow("Zweit-OP", op)); zweiteOp++; }
+                if (op.PreviousOperationsOpenHeart > 2) { viertOps.Add(ZusatzRow("Viert-OP und mehr", op)); anzViertOp++; }
+                else if (op.PreviousOperationsOpenHeart > 1) { drittOps.Add(ZusatzRow("Dritt-OP", op)); anzDrittOp++; }
+                else if (op.PreviousOperationsOpenHeart > 0) { zweitOps.Add(ZusatzRow("Zweit-OP", op)); anzZweitOp++; }
 
                 // Emergency flags are compared as the string "1". Emergency after PTCA is only
                 // checked for emergencies, and it gets rows but no cell of its own.
@@ -435,19 +431,19 @@ public static class ReportBuilder
                 {
                     notfall++;
                     notfaelle.Add(ZusatzRow("Notfall", op));
-                    if (op.EmergencyAfterPtca == "1") nachpta.Add(ZusatzRow("Notfall nach PTCA", op));
+                    if (op.EmergencyAfterPtca == "1") nachPtca.Add(ZusatzRow("Notfall nach PTCA", op));
                 }
             }
         }
 
-        cells.Add(new CellValue(4, "A22", zweiteOp.ToString(CultureInfo.InvariantCulture), ExternallyOwned: true));
-        cells.Add(new CellValue(4, "A24", drittelOp.ToString(CultureInfo.InvariantCulture), ExternallyOwned: true));
-        cells.Add(new CellValue(4, "A26", ctApOpAnz.ToString(CultureInfo.InvariantCulture), ExternallyOwned: true));
-        cells.Add(new CellValue(4, "F22", notfall.ToString(CultureInfo.InvariantCulture), ExternallyOwned: true));
+        cells.Add(new CellValue(4, "A22", anzZweitOp.ToString(CultureInfo.InvariantCulture), KeepZero: true));
+        cells.Add(new CellValue(4, "A24", anzDrittOp.ToString(CultureInfo.InvariantCulture), KeepZero: true));
+        cells.Add(new CellValue(4, "A26", anzViertOp.ToString(CultureInfo.InvariantCulture), KeepZero: true));
+        cells.Add(new CellValue(4, "F22", notfall.ToString(CultureInfo.InvariantCulture), KeepZero: true));
 
         // Rows are written group by group in this fixed order, continuing the position left by the
         // herz item pass on the same result sheet.
-        foreach (var group in new[] { zweitOps, drittOps, viertOps, notfaelle, nachpta })
+        foreach (var group in new[] { zweitOps, drittOps, viertOps, notfaelle, nachPtca })
         {
             foreach (var row in group)
             {
@@ -468,7 +464,7 @@ public static class ReportBuilder
                 zusatzRow[10] = row[9];
                 zusatzRow[11] = row[10];
                 zusatzRow[12] = row[11];
-                resultRows.Add(new ResultListRow(HerzErgebnisSheet, position, zusatzRow, situsAlt: false));
+                resultRows.Add(new ResultListRow(HerzErgebnisSheet, position, zusatzRow, KeepZero: false));
             }
         }
     }
@@ -490,7 +486,7 @@ public static class ReportBuilder
         op.HamburgCode + " - " + op.HamburgText,
     };
 
-    // WriteADZusatzaufstellungToExcel: own criteria, only over the herz list.
+    // WriteAdZusatzDaten: own criteria, only over the herz list.
     private static void WriteAdZusatzDaten(List<CellValue> cells, IReadOnlyList<ExportItem> herzItems)
     {
         // Every AdZusatz item starts at zero, so each map lookup below finds its key and items
@@ -507,7 +503,7 @@ public static class ReportBuilder
             if (item.Field.ExcelSheet == 8 || item.Field.ExcelSheet == 9) continue;
             foreach (var op in item.Operations)
             {
-                foreach (var (hit, rette) in AdZusatz)
+                foreach (var (hit, fifth) in AdZusatz)
                 {
                     // Only operations for which IsHerz holds for the searched item are considered.
                     // Those whose main item is that item or its SecondOf pair are excluded, e.g.
@@ -519,7 +515,7 @@ public static class ReportBuilder
                     // ItemFifth is overwritten on each hit, so with several hits the last pair in
                     // AdZusatz order remains. An operation listed under several items is counted
                     // for each.
-                    op.ItemFifth = rette;
+                    op.ItemFifth = fifth;
                 }
             }
         }
@@ -537,7 +533,7 @@ public static class ReportBuilder
         // D38 left untouched.
         foreach (var (cell, main) in map)
         {
-            cells.Add(new CellValue(12, cell, counters[main].ToString(CultureInfo.InvariantCulture), ExternallyOwned: false));
+            cells.Add(new CellValue(12, cell, counters[main].ToString(CultureInfo.InvariantCulture), KeepZero: false));
         }
     }
 
@@ -592,8 +588,8 @@ public static class ReportBuilder
         };
         foreach (var (cell, value) in set)
         {
-            // Unlike the herz sex counters, these cells are not flagged ExternallyOwned.
-            cells.Add(new CellValue(22, cell, value.ToString(CultureInfo.InvariantCulture), ExternallyOwned: false));
+            // Unlike the herz sex counters, these cells are not flagged KeepZero.
+            cells.Add(new CellValue(22, cell, value.ToString(CultureInfo.InvariantCulture), KeepZero: false));
         }
     }
 
@@ -612,7 +608,7 @@ public static class ReportBuilder
         };
     }
 
-    // FillThgListeRows: one raw row per imported operation — no grouping run.
+    // BuildThgListeRows: one raw row per imported operation — no grouping run.
     private static List<ThgListRow> BuildThgListeRows(IReadOnlyList<Case> cases)
     {
         var rows = new List<ThgListRow>();
@@ -725,7 +721,7 @@ public static class ReportBuilder
     };
 
     // Item to look for and the value then set as ItemFifth of the operation.
-    private static readonly (string Hit, string Rette)[] AdZusatz =
+    private static readonly (string Hit, string Fifth)[] AdZusatz =
     {
         ("54.1", "54.1x"), ("55.1", "55.1x"), ("56.1", "56.1x"), ("57.1", "57.1x"), ("58a.1", "58a.1x"),
         ("58.1", "58.1x"), ("59.1", "59.1x"), ("60.1", "60.1x"), ("60a.1", "60a.1x"), ("60b.1", "60b.1x"),

@@ -8,9 +8,9 @@ using System.Collections.Generic;
 namespace Calrirel.Domain;
 
 
-public sealed record CellValue(int Sheet, string Cell, string Value, bool ExternallyOwned = false);
+public sealed record CellValue(int Sheet, string Cell, string Value, bool KeepZero = false);
 
-public sealed record ResultListRow(int Sheet, int Row, IReadOnlyList<string> Columns, bool situsAlt = false);
+public sealed record ResultListRow(int Sheet, int Row, IReadOnlyList<string> Columns, bool KeepZero = false);
 
 public sealed record ThgListRow(
     string Main,
