@@ -194,7 +194,7 @@ public static class OpClassifier
                 // Device and pacemaker steps come after the arrhythmia and ETA steps, so an adult
                 // with Emah empty carrying both 200.1 and 60.1 ends up with the ETA item 200.1 or
                 // 200.2.
-                isItem = SetOpItemToAssisteDevice();
+                isItem = SetOpItemToAssistDevice();
             }
 
             if (!isItem)
@@ -1799,15 +1799,12 @@ public static class OpClassifier
             return returnValue;
         }
 
-
-
-
         /// <summary>
         /// Shared admission test; then 54.1, 60a.1, 60b.1, 60c.1, 58a.1, 58.1, 59.1 and 60.1 are
         /// tried in that order, and the first present gives its .1 item with IsHlm or its .2 item
         /// without. Example: 58a.1 and 60.1 without IsHlm give 58a.2.
         /// </summary>
-        private bool SetOpItemToAssisteDevice()
+        private bool SetOpItemToAssistDevice()
         {
             bool returnValue = false;
 

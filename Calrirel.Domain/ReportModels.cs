@@ -7,7 +7,6 @@ using System.Collections.Generic;
 
 namespace Calrirel.Domain;
 
-
 public sealed record CellValue(int Sheet, string Cell, string Value, bool KeepZero = false);
 
 public sealed record ResultListRow(int Sheet, int Row, IReadOnlyList<string> Columns, bool KeepZero = false);
@@ -20,7 +19,6 @@ public sealed record ThgListRow(
     string Thorax,
     string ImportString,
     bool Hlm);
-
 
 public sealed record ReportOutput(
     string Header,
